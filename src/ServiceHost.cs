@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.ServiceProcess;
+using Brimeto.LocationService.Svc.WinDesk;
+
+internal static class ServiceHost
+{
+	[DllImport("user32.dll", EntryPoint = "DeleteMenu")]
+	public static extern int DeleteMenu(IntPtr hMenu, int nPosition, int wFlags);
+
+	[DllImport("user32.dll", EntryPoint = "GetSystemMenu")]
+	private static extern IntPtr GetSystemMenu(IntPtr hWnd, bool bRevert);
+
+	[DllImport("kernel32.dll", EntryPoint = "GetConsoleWindow", ExactSpelling = true)]
+	private static extern IntPtr GetConsoleWindow();
+
+	private static void Debug(ServiceBase[] servicesToRun)
+	{
+		ServiceHost.DeleteMenu(ServiceHost.GetSystemMenu(ServiceHost.GetConsoleWindow(), false), 61536, 0);
+		ServiceHost.WriteLog("Starting Service ...");
+		checked
+		{
+			MethodInfo methodInfo = typeof(ServiceBase).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic);
+			foreach (ServiceBase serviceBase in servicesToRun)
+			{
+				ServiceHost.WriteLog(string.Format("Starting {0}", serviceBase.ServiceName));
+				methodInfo.Invoke(serviceBase, new object[] { new string[0] });
+			}
+			ServiceHost.WriteLog("--Press Esc or q/Q to Exit --");
+			ConsoleKeyInfo consoleKeyInfo;
+			do
+			{
+				consoleKeyInfo = Console.ReadKey();
+			}
+			while (consoleKeyInfo.Key != ConsoleKey.Escape && consoleKeyInfo.Key != ConsoleKey.Q);
+			MethodInfo methodInfo2 = typeof(ServiceBase).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic);
+			foreach (ServiceBase serviceBase2 in servicesToRun)
+			{
+				ServiceHost.WriteLog(string.Format("Stopping {0}", serviceBase2.ServiceName));
+				methodInfo2.Invoke(serviceBase2, null);
+				ServiceHost.WriteLog("Stopped {0}");
+			}
+			ServiceHost.WriteLog("---------- Service Stopped ---------- ");
+		}
+	}
+
+	private static void Main()
+	{
+		ServiceBase[] array = new ServiceBase[] { ServiceHost.mySvc };
+		bool userInteractive = Environment.UserInteractive;
+		if (!userInteractive)
+		{
+			ServiceBase.Run(array);
+		}
+		else
+		{
+			ServiceHost.Debug(array);
+		}
+	}
+
+	public static void LogWithCode(int level, string msg)
+	{
+		ServiceHost.WriteLog(msg);
+	}
+
+	public static void WriteLog(string msg)
+	{
+		int millis = ServiceHost.lastTtmillis;
+		int num = int.MaxValue;
+		if (millis == num)
+		{
+			int tickCount = Environment.TickCount;
+			ServiceHost.lastTtmillis = tickCount;
+		}
+		double num2 = (Environment.TickCount - ServiceHost.lastTtmillis) / 1000.0;
+		msg = DateTime.Now.ToString("MM-dd hh:mm:ss : ") + msg;
+		msg = string.Format("{0}: {1}", num2, msg);
+		if (Environment.UserInteractive)
+		{
+			Console.WriteLine(msg);
+		}
+		System.Diagnostics.Debug.WriteLine(msg);
+		try
+		{
+			using (var stream = File.AppendText("C:\\ProgramData\\Brimeto\\LocStore\\TrimLocW.log"))
+			{
+				stream.WriteLine(msg);
+			}
+		}
+		catch
+		{
+		}
+	}
+
+	private const int MenuByCommand = 0;
+
+	public const int ScCloseCommand = 61536;
+
+	private static PrivoLor mySvc = new PrivoLor();
+
+	private static int lastTtmillis = int.MaxValue;
+
+	public static string Setting1 = "239.17.17.17";
+
+	public static string Setting2 = "https://0.0.0.0:44470/loc";
+
+	public static string Setting3 = "https://{hostname}.local:44473/loc";
+
+	public static string Setting4 = "https://0.0.0.0:44472/";
+
+	public static string Setting5 = "239.17.17.17:44471";
+
+	public static string Setting6 = "http://0.0.0.0:44203/loc";
+}

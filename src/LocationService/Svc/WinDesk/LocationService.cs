@@ -319,7 +319,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
             int status = StatusError;
 
             string filename;
-            string[] friendly_name = new string[] { ResourceStrings.xv(11822), "Brimeto UX5 GNSS Receiver 1", unknown_name };
+            string[] friendly_name = new string[] { ResourceStrings.Get(11822), "Brimeto UX5 GNSS Receiver 1", unknown_name };
 
             //Verify Arguments
             filename = filename_error;
@@ -353,16 +353,20 @@ namespace Brimeto.LocationService.Svc.WinDesk
                 System.Guid guid = System.Guid.NewGuid();
                 EventConfig session_register = new EventConfig();
 
-                session_register.SessionEventName = ResourceStrings.xv(11888) + guid.ToString();
-                session_register.ConnectEventName = ResourceStrings.xv(11884) + guid.ToString();
+                string sessionEventName = ResourceStrings.Get(11888) + guid.ToString();
+                string connectEventName = ResourceStrings.Get(11884) + guid.ToString();
+                // A 64-character field carries at most 63 characters of a name, so the events are
+                // created under the part that the driver is handed.
+                session_register.SessionEventName = sessionEventName.Substring(0, Math.Min(sessionEventName.Length, 63));
+                session_register.ConnectEventName = connectEventName.Substring(0, Math.Min(connectEventName.Length, 63));
                 session_register.DeviceName = Name;
 
                 try
                 {
                     uint bytesReturned = 0;
                     // The driver is handed the two event names and the device name in fixed
-                    // 64-character Unicode fields. A value longer than 63 characters is cut off by
-                    // ByValTStr marshalling.
+                    // 64-character Unicode fields. A device name longer than 63 characters is cut
+                    // off by ByValTStr marshalling.
                     status = c.el(this.driverHandle, this.openSessionCode, session_register, (uint)System.Runtime.InteropServices.Marshal.SizeOf(session_register), System.IntPtr.Zero, 0, ref bytesReturned, System.IntPtr.Zero) ? StatusSuccess : StatusError;
                     ServiceHost.WriteLog("CLocationService::FDriverOpen:Queue Session Event ->" + (GNSSAPIMgr.EResult.Success(status) ? "SUCCESS" : "FAILURE"));
                 }
@@ -600,7 +604,7 @@ class SerialPortDriver
     {
         isOpen = false;
         stopRequested = false;
-        string event_name = System.String.Format(ResourceStrings.xv(11774));
+        string event_name = System.String.Format(ResourceStrings.Get(11774));
 
         try
         {

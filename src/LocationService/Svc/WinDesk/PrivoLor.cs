@@ -22,7 +22,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
     /// its data to the location service. All state changes happen on the single worker thread that
     /// drains the event queue.
     /// </summary>
-    public class PrivoLor : ServiceBase, global::LocationService.LocationServiceCallbacks, SerialPortDriver.ISerialPortCallbacks
+    public class PrivoLor : ServiceBase, LocationService.LocationServiceCallbacks, SerialPortDriver.ISerialPortCallbacks
     {
         /// <summary>
         /// Serial states run in order init → switch → cfg → session. Timeouts and packets are only
@@ -90,7 +90,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
 
 
         //LocationService API
-        global::LocationService locationService;
+        LocationService locationService;
         int monVerRetry;
         bool msgListComplete;
         UBX_CFG_PRT cfgUsb;
@@ -506,14 +506,14 @@ namespace Brimeto.LocationService.Svc.WinDesk
                 ServiceHost.WriteLog(ResourceStrings.Get(10654) + exc.Message);
             }
 
-            locationService = new global::LocationService();
+            locationService = new LocationService();
             // A result of 2 is treated as a module already present, and a connection event for bay
             // 0 is raised directly.
             int api_result = locationService.Open(0, this, driverId, driverPath);
             if (api_result == 2)
             {
                 //At least one GNSS module connected
-                onGNSSDrvrConnectionEvent(new global::LocationService.ConnectionEventArgs(0));
+                onGNSSDrvrConnectionEvent(new LocationService.ConnectionEventArgs(0));
             }
 
             return GNSSAPIMgr.EResult.Success(api_result);
@@ -951,6 +951,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
                             ServiceHost.WriteLog(ResourceStrings.Get(9478));
                             service_IsRunningEvent.Reset();
 
+                            GnssModuleDisconnect();
                             CloseLocationService();
                             // The device is only disabled, and the driver service restarted, when
                             // the driver file could be opened and the driver service actually
@@ -1277,13 +1278,13 @@ namespace Brimeto.LocationService.Svc.WinDesk
             service_IsRunningEvent = null;
         }
 
-        public void onGNSSDrvrConnectionEvent(global::LocationService.ConnectionEventArgs e)
+        public void onGNSSDrvrConnectionEvent(LocationService.ConnectionEventArgs e)
         {
             ServiceHost.LogWithCode(e.moduleBayIndex, ResourceStrings.Get(8253));
             EventPostToQueueWithData(ServiceEvents.DriverConnectedEvent, e);
         }
 
-        public void onGNSSDrvrDisconnectionEvent(global::LocationService.ConnectionEventArgs e)
+        public void onGNSSDrvrDisconnectionEvent(LocationService.ConnectionEventArgs e)
         {
             ServiceHost.LogWithCode(e.moduleBayIndex, ResourceStrings.Get(8277));
             EventPostToQueueWithData(ServiceEvents.DriverDisconnectedEvent, e);

@@ -105,5 +105,6 @@ sealed class StandIn : IDisposable
     {
         Stop();
         Registry.LocalMachine.DeleteSubKeyTree(Setting(1), false);
+        Directory.Delete(Dir, true);
     }
 }

@@ -27,7 +27,6 @@ typedef uint16_t WCHAR;
 /* Mono embedding API, resolved against the mono process at load time */
 extern void *mono_get_root_domain(void);
 extern void *mono_thread_attach(void *domain);
-extern void *mono_thread_current(void);
 extern void mono_thread_detach(void *thread);
 extern void *mono_get_corlib(void);
 extern void *mono_class_from_name(void *image, const char *name_space, const char *name);

@@ -540,14 +540,14 @@ int BrimetoLocationServiceSerial_Open(int port, int priority, int databits, int 
     int opened = !port_open && load_receiver() && strcasecmp(rx.port, wanted) == 0;
     if (opened) {
         port_open = 1;
-        open_baud = (uint32_t)priority;
+        open_baud = (uint32_t)baudrate;
         output_length = rx.frame_length = data_signalled = stop_serial = 0;
         to_utf8(event_name, 128, data_event, sizeof data_event);
     }
     pthread_mutex_unlock(&lock);
     if (opened)
         pthread_create(&serial_thread, NULL, run_serial, NULL);
-    log_line(opened ? "serial open %s at %d" : "serial open %s at %d refused", wanted, priority);
+    log_line(opened ? "serial open %s at %d" : "serial open %s at %d refused", wanted, baudrate);
     return opened;
 }
 
@@ -571,14 +571,9 @@ int BrimetoLocationServiceSerial_Read(uint8_t *buffer, int size)
     memcpy(buffer, output, count);
     memmove(output, output + count, output_length - count);
     output_length -= count;
-    int drained = output_length == 0;
+    if (output_length == 0)
+        data_signalled = 0; /* the next output sets the data event again */
     pthread_mutex_unlock(&lock);
-    if (drained) {
-        signal_event(data_event, 0);
-        pthread_mutex_lock(&lock);
-        data_signalled = 0;
-        pthread_mutex_unlock(&lock);
-    }
     return count;
 }
 

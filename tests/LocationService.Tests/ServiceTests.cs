@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Brimeto.LocationService.Svc.WinDesk;
 using Microsoft.Win32;
 using Xunit;
@@ -56,6 +57,8 @@ public class ServiceTests
 
             standIn.Session(true);
             Assert.True(StandIn.WaitFor(() => standIn.Relayed.Contains("$GPGGA") && standIn.Relayed.Contains("$GPRMC")));
+            using (EventWaitHandle dataEvent = EventWaitHandle.OpenExisting(StandIn.Token(11774)))
+                Assert.True(StandIn.WaitFor(() => !dataEvent.WaitOne(0)));
             Assert.Contains("receiver at 115200 baud, protocols in 0x1 out 0x3", standIn.Log);
             foreach (string id in new[] { "00", "02", "04", "05", "07", "08" })
                 Assert.Contains("receiver rate of F0 " + id + " set", standIn.Log);

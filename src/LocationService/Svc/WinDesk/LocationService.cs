@@ -600,7 +600,7 @@ class SerialPortDriver
         dataCallback = callback;
     }
 
-    public bool OpenPort(string friendly_name, int priority)
+    public bool OpenPort(string friendly_name, int baudrate)
     {
         isOpen = false;
         stopRequested = false;
@@ -624,10 +624,10 @@ class SerialPortDriver
                 {
                     string GNSS_BT_SERIAL_PORT = m.Groups[1].Value;
                     // The native open receives the port number and the three-letter prefix, with 8
-                    // data bits and zeros for parity, stop bits, baud rate and handshake.
+                    // data bits, the baud rate, and zeros for priority, parity, stop bits and handshake.
                     // event_name is passed as the friendly name so the library signals that named
                     // event.
-                    isOpen = (BrimetoLocationServiceSerial_Open(port, priority, 8, 0, 0, GNSS_BT_SERIAL_PORT, 0, 0, event_name) != 0);
+                    isOpen = (BrimetoLocationServiceSerial_Open(port, 0, 8, 0, 0, GNSS_BT_SERIAL_PORT, baudrate, 0, event_name) != 0);
                     break;
                 }
                 break;
@@ -758,10 +758,10 @@ class SerialPortDriver
         // Reading continues until the native read returns 0. A negative or oversized size leaves
         // eoflag false and reads again without a callback, and an exception does the same.
         bool eoflag = !isOpen;
-        if (eoflag)
+        if (!eoflag)
         {
-            // The data event is reset only once the port is closed. While open it stays
-            // manual-reset signalled, so WaitAny returns DataReady immediately on every pass.
+            // The data event is reset before the reads that drain it, so data that arrives
+            // after the last read signals it again.
             events[(int)eventIndex].Reset();
         }
         while (!eoflag)

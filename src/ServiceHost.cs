@@ -41,7 +41,7 @@ internal static class ServiceHost
 			{
 				ServiceHost.WriteLog(string.Format("Stopping {0}", serviceBase2.ServiceName));
 				methodInfo2.Invoke(serviceBase2, null);
-				ServiceHost.WriteLog("Stopped {0}");
+				ServiceHost.WriteLog(string.Format("Stopped {0}", serviceBase2.ServiceName));
 			}
 			ServiceHost.WriteLog("---------- Service Stopped ---------- ");
 		}
@@ -76,7 +76,7 @@ internal static class ServiceHost
 			ServiceHost.lastTtmillis = tickCount;
 		}
 		double num2 = (Environment.TickCount - ServiceHost.lastTtmillis) / 1000.0;
-		msg = DateTime.Now.ToString("MM-dd hh:mm:ss : ") + msg;
+		msg = DateTime.Now.ToString("MM-dd HH:mm:ss : ") + msg;
 		msg = string.Format("{0}: {1}", num2, msg);
 		if (Environment.UserInteractive)
 		{

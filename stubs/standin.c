@@ -6,8 +6,9 @@
  * standin.log there.
  *
  * Files in the folder: a file per device that CreateFileW may open (location writes are appended
- * to it), `session` (present while a location session is open), `hardware-id` (the one device's
- * hardware ID), `receiver` ("COM3 9600": where the receiver sits and its speed).
+ * to it; `\\.\X` opens X), `session` (present while a location session is open), `hardware-id`
+ * (the one device's hardware ID), `receiver` ("COM3 9600": where the receiver sits and its speed,
+ * then optionally the fastest speed it takes and the fastest the line opens at, 0 for any).
  *
  * The program's named events are reached through Mono's embedding API, which the running mono
  * process exports.
@@ -118,8 +119,9 @@ static char started_event[256], stopped_event[256];
 
 intptr_t CreateFileW(const WCHAR *filename, uint32_t access_mode, uint32_t share, void *security, uint32_t disposition, uint32_t flags, void *template_file)
 {
-    char name[512];
-    to_utf8(filename, 260, name, sizeof name);
+    char path[512];
+    to_utf8(filename, 260, path, sizeof path);
+    const char *name = strncmp(path, "\\\\.\\", 4) == 0 ? path + 4 : path;
     if (!file_exists(name)) {
         log_line("open %s: no such device", name);
         return INVALID_HANDLE;
@@ -307,7 +309,7 @@ int SetupDiDestroyDeviceInfoList(intptr_t list)
 static struct {
     char folder[1024];      /* the folder its state belongs to */
     char port[64];
-    uint32_t baud;
+    uint32_t baud, top_baud, line_top_baud;
     uint16_t in_mask, out_mask;
     struct { uint16_t id; uint8_t rate[6]; } messages[MAX_MESSAGES];
     int message_count;
@@ -341,7 +343,7 @@ static int load_receiver(void)
     FILE *f = fopen(file, "r");
     if (!f)
         return 0;
-    if (fscanf(f, "%63s %u", rx.port, &rx.baud) != 2)
+    if (fscanf(f, "%63s %u %u %u", rx.port, &rx.baud, &rx.top_baud, &rx.line_top_baud) < 2)
         rx.port[0] = 0;
     fclose(f);
     snprintf(rx.folder, sizeof rx.folder, "%s", path);
@@ -418,6 +420,10 @@ static void answer(uint8_t msg_class, uint8_t id, const uint8_t *payload, int le
         put16(port + 14, rx.out_mask);
         send_ubx(0x06, 0x00, port, sizeof port);
         send_ack(0x06, 0x00);
+    } else if (message == 0x0600 && length == 20 && rx.top_baud && get32(payload + 8) > rx.top_baud) {
+        uint8_t nak[2] = { 0x06, 0x00 };
+        send_ubx(0x05, 0x00, nak, 2);
+        log_line("receiver refused %u baud", get32(payload + 8));
     } else if (message == 0x0600 && length == 20) {
         rx.in_mask = get16(payload + 12);
         rx.out_mask = get16(payload + 14);
@@ -537,7 +543,8 @@ int BrimetoLocationServiceSerial_Open(int port, int priority, int databits, int 
     to_utf8(prefix, 16, name, sizeof name);
     snprintf(wanted, sizeof wanted, "%s%d", name, port);
     pthread_mutex_lock(&lock);
-    int opened = !port_open && load_receiver() && strcasecmp(rx.port, wanted) == 0;
+    int opened = !port_open && load_receiver() && strcasecmp(rx.port, wanted) == 0
+        && (!rx.line_top_baud || (uint32_t)baudrate <= rx.line_top_baud);
     if (opened) {
         port_open = 1;
         open_baud = (uint32_t)baudrate;

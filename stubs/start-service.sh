@@ -9,7 +9,7 @@ rm -rf "$dir"
 mkdir -p "$dir/registry/LocalMachine/239.17.17.17"
 dir=$(cd "$dir" && pwd)
 dotnet build "$root/src/LocationService.csproj" -c Release -nologo -v q
-: > "$dir/Driver device object could not be opened.Unknown"
+: > "$dir/Unknown"
 printf '%08x-0000-0000-0000-000000000000\n' 8347 > "$dir/hardware-id"
 echo "COM3 9600" > "$dir/receiver"
 cat > "$dir/registry/LocalMachine/239.17.17.17/values.xml" <<'XML'

@@ -125,4 +125,23 @@ public class ServiceTests
             Assert.Equal("", standIn.Relayed);
         }
     }
+
+    [Theory]
+    [InlineData("COM3 9600 57600", "receiver refused 115200 baud")]
+    [InlineData("COM3 9600 0 57600", "serial open COM3 at 115200 refused")]
+    public void ReceiverThatCannotWorkAt115200IsGivenUpAndTheServiceGoesIdle(string receiver, string refusal)
+    {
+        using (StandIn standIn = new StandIn(receiver: receiver))
+        {
+            UseSpecifiedPort("GNSS receiver (COM3)");
+            standIn.Start();
+            Assert.True(StandIn.WaitFor(() => standIn.Ready));
+
+            standIn.Session(true);
+            Assert.True(StandIn.WaitFor(() => standIn.Log.Contains(refusal)));
+            Assert.True(StandIn.WaitFor(() => standIn.Log.Contains("serial open COM3 at 38400\n")
+                && standIn.Service.service_State == PrivoLor.EServiceState.eIdle, 30000));
+            Assert.Equal("", standIn.Relayed);
+        }
+    }
 }

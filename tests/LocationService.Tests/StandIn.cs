@@ -13,7 +13,7 @@ using Microsoft.Win32;
 /// </summary>
 sealed class StandIn : IDisposable
 {
-    public const string DeviceFile = "Driver device object could not be opened.Unknown";
+    public const string DeviceFile = "Unknown";
     static readonly Assembly Program = typeof(PrivoLor).Assembly;
 
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "standin-" + Guid.NewGuid());

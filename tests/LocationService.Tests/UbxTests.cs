@@ -93,10 +93,29 @@ public class UbxTests
         byte[] badChecksum = Frame(0x05, 0x01, 0x06, 0x00);
         badChecksum[badChecksum.Length - 1] ^= 0xFF;
         byte[] tooLong = Frame(0x06, 0x00, new byte[UBX.UBX_DATA_SIZE + 1]);
+        byte[] longest = Frame(0x0A, 0x04, new byte[UBX.UBX_DATA_SIZE]);
         byte[] good = Frame(0x05, 0x01, 0x06, 0x01);
 
         Assert.Equal(new ushort[] { 0x0501 }, Decode(badChecksum, good).Select(f => f.m_MsgType));
         Assert.Equal(new ushort[] { 0x0501 }, Decode(tooLong, good).Select(f => f.m_MsgType));
+        Assert.Equal(new ushort[] { 0x0A04, 0x0501 }, Decode(longest, good).Select(f => f.m_MsgType));
+    }
+
+    [Fact]
+    public void AppendsFillTheFrameBufferToItsLastByte()
+    {
+        // A frame for no payload has room for 4 bytes after its 6-byte header.
+        UBXFrame frame = new UBXFrame(0x0A04, 0);
+        frame.AppendUint(0x01020304);
+        Assert.Equal(10, frame.Size);
+
+        // A stuffed byte needs room for both of its copies.
+        UBXFrame stuffed = new UBXFrame(0x0A04, 0) { StuffByte = 0x10 };
+        stuffed.AppendBlock(new byte[] { 1, 2, 3 });
+        stuffed.AppendByte(0x10);
+        Assert.Equal(9, stuffed.Size);
+        stuffed.AppendByte(0x20);
+        Assert.Equal(10, stuffed.Size);
     }
 
     [Fact]

@@ -264,9 +264,9 @@ namespace Brimeto.Empower.GNSS {
                 _index++;
                 len++;
             }
-            // A field that fills max_length has no terminator to skip; otherwise the cursor steps
-            // past the NUL.
-            if (len == max_length)
+            // A field that fills max_length or runs to the end of Data has no terminator to skip;
+            // otherwise the cursor steps past the NUL.
+            if (len == max_length || _index == Data.Length)
                 return str;
             _index++;
             return str;
@@ -277,16 +277,15 @@ namespace Brimeto.Empower.GNSS {
             if (StuffByte > 0xff) {
                 var b = BitConverter.GetBytes(d);
                 Endianize_(b);
-                // Strict less-than keeps one byte free, so a value that would end exactly at
-                // Data.Length is dropped and the cursor stays put.
-                if (_index + b.Length < Data.Length) {
+                // A value that would run past Data.Length is dropped and the cursor stays put.
+                if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
                     _index += b.Length;
                 }
             } else {
                 byte[] b = UnStuff(BitConverter.GetBytes(d));
                 Endianize_(b);
-                if (_index + b.Length < Data.Length) {
+                if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
                     _index += b.Length;
                 }
@@ -297,14 +296,14 @@ namespace Brimeto.Empower.GNSS {
             if (StuffByte > 0xff) {
                 var b = BitConverter.GetBytes(f);
                 Endianize_(b);
-                if (_index + b.Length < Data.Length) {
+                if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
                     _index += b.Length;
                 }
             } else {
                 byte[] b = UnStuff(BitConverter.GetBytes(f));
                 Endianize_(b);
-                if (_index + b.Length < Data.Length) {
+                if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
                     _index += b.Length;
                 }
@@ -315,14 +314,14 @@ namespace Brimeto.Empower.GNSS {
             if (StuffByte > 0xff) {
                 var b = BitConverter.GetBytes(s);
                 Endianize_(b);
-                if (_index + b.Length < Data.Length) {
+                if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
                     _index += b.Length;
                 }
             } else {
                 byte[] b = UnStuff(BitConverter.GetBytes(s));
                 Endianize_(b);
-                if (_index + b.Length < Data.Length) {
+                if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
                     _index += b.Length;
                 }
@@ -333,14 +332,14 @@ namespace Brimeto.Empower.GNSS {
             if (StuffByte > 0xff) {
                 var b = BitConverter.GetBytes(s);
                 Endianize_(b);
-                if (_index + b.Length < Data.Length) {
+                if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
                     _index += b.Length;
                 }
             } else {
                 byte[] b = UnStuff(BitConverter.GetBytes(s));
                 Endianize_(b);
-                if (_index + b.Length < Data.Length) {
+                if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
                     _index += b.Length;
                 }
@@ -351,7 +350,7 @@ namespace Brimeto.Empower.GNSS {
             if (StuffByte > 0xff) {
                 var b = BitConverter.GetBytes(i);
                 Endianize_(b);
-                if (_index + b.Length < Data.Length) {
+                if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
                     _index += b.Length;
                 }
@@ -359,7 +358,7 @@ namespace Brimeto.Empower.GNSS {
             }
             var c = UnStuff(BitConverter.GetBytes(i));
             Endianize_(c);
-            if (_index + c.Length < Data.Length) {
+            if (_index + c.Length <= Data.Length) {
                 Array.Copy(c, 0, Data, _index, c.Length);
                 _index += c.Length;
             }
@@ -370,7 +369,7 @@ namespace Brimeto.Empower.GNSS {
             if (StuffByte > 0xff) {
                 var b = BitConverter.GetBytes(i);
                 Endianize_(b);
-                if (_index + b.Length < Data.Length) {
+                if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
                     _index += b.Length;
                 }
@@ -378,7 +377,7 @@ namespace Brimeto.Empower.GNSS {
             }
             var d = UnStuff(BitConverter.GetBytes(i));
             Endianize_(d);
-            if (_index + d.Length < Data.Length) {
+            if (_index + d.Length <= Data.Length) {
                 Array.Copy(d, 0, Data, _index, d.Length);
                 _index += d.Length;
             }
@@ -389,7 +388,7 @@ namespace Brimeto.Empower.GNSS {
             if (StuffByte > 0xff) {
                 var b = BitConverter.GetBytes(s);
                 Endianize_(b);
-                if (_index + b.Length < Data.Length) {
+                if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
                     _index += b.Length;
                 }
@@ -397,17 +396,17 @@ namespace Brimeto.Empower.GNSS {
             }
             var c = UnStuff(BitConverter.GetBytes(s));
             Endianize_(c);
-            if (_index + c.Length < Data.Length) {
+            if (_index + c.Length <= Data.Length) {
                 Array.Copy(c, 0, Data, _index, c.Length);
                 _index += c.Length;
             }
         }
     
         /// <summary>
-        /// Unlike the other Appends, a doubled stuff byte is written without its own bounds check.
+        /// Like the other Appends, a doubled stuff byte is written only when both copies fit.
         /// </summary>
         public void AppendByte(byte b) {
-            if (_index < Data.Length) {
+            if (_index + (StuffByte <= 0xff && b == StuffByte ? 2 : 1) <= Data.Length) {
                 Data[_index++] = b;
                 if (StuffByte <= 0xff && b == StuffByte)
                     Data[_index++] = b;
@@ -426,7 +425,7 @@ namespace Brimeto.Empower.GNSS {
             // max_length cuts the already stuffed bytes, so a cut can fall between the two copies
             // of a stuff byte.
             int length = -1 == max_length ? tmp.Length : Math.Min(max_length, tmp.Length);
-            if (_index + length < Data.Length) {
+            if (_index + length <= Data.Length) {
                 Array.Copy(tmp, 0, Data, _index, length);
                 _index += length;
             }

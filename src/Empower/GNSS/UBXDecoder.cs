@@ -118,7 +118,7 @@ namespace Brimeto.Empower.GNSS {
                     break;
                 case DecoderState.ReadPayload:
                     // processing payload
-                    if (m_DataIndex > 1024) 
+                    if (m_LengthCount >= UBX.UBX_DATA_SIZE) 
                         m_State = DecoderState.AwaitSync1;
                     else {
 

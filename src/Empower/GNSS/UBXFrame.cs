@@ -16,8 +16,8 @@ namespace Brimeto.Empower.GNSS {
 
         public UBXFrame(ushort type, int size) {
             m_CK_A = m_CK_B = 0;
-            // size is the payload capacity; 10 covers the 6 header bytes, the 2 checksum bytes and
-            // the slack that the strict Append bounds check needs.
+            // size is the payload capacity; 10 covers the 6 header bytes and the 2 checksum bytes,
+            // with 2 bytes to spare.
             Data = new byte[size + 10];
             m_MsgType = type;
             AppendByte(UBX.UBX_SYNC1);

@@ -322,8 +322,8 @@ namespace Brimeto.LocationService.Svc.WinDesk
             string[] friendly_name = new string[] { ResourceStrings.Get(11822), "Brimeto UX5 GNSS Receiver 1", unknown_name };
 
             //Verify Arguments
-            filename = filename_error;
-            // The device path is built from the filename_error text with either a listed friendly
+            filename = "\\\\.\\";
+            // The device path is the Win32 device namespace prefix with either a listed friendly
             // name or "Unknown" appended. A Priority value not in friendly_name is replaced, not
             // rejected.
             filename += (Array.IndexOf(friendly_name, Priority) != -1 ? Priority : unknown_name);
@@ -680,6 +680,15 @@ class SerialPortDriver
             }
         }
         catch (System.Exception) { }
+        // The read thread has stopped, so the wait handles that OpenPort created are released.
+        for (int i = 0; i < events.Length; i++)
+        {
+            if (events[i] != null)
+            {
+                events[i].Close();
+                events[i] = null;
+            }
+        }
         isOpen = false;
 
         //close the native driver 
@@ -755,8 +764,8 @@ class SerialPortDriver
     /// <param name="eventIndex"></param>
     private void ProcessDataEvent(SerialEventIndex eventIndex)
     {
-        // Reading continues until the native read returns 0. A negative or oversized size leaves
-        // eoflag false and reads again without a callback, and an exception does the same.
+        // Reading continues until the native read returns 0. A negative size or an exception ends
+        // it too; an oversized size reads again without a callback.
         bool eoflag = !isOpen;
         if (!eoflag)
         {
@@ -780,9 +789,9 @@ class SerialPortDriver
                     System.Buffer.BlockCopy(databyte, 0, buffer, 0, buffer.Length);
                 }
                 pinned_data.Free();
-                eoflag = (size == 0);
+                eoflag = (size <= 0);
             }
-            catch (System.Exception) { }
+            catch (System.Exception) { eoflag = true; }
             // Notify subscribers when the received buffer is not empty
             if (!((buffer == null) || (buffer.Length == 0)))
             {

@@ -540,10 +540,13 @@ namespace Brimeto.LocationService.Svc.WinDesk
         /// <param name="len">number of valid bytes in data</param>
         public void onSerialPortDataEvent(byte[] data, int len)
         {
-            // Data is dropped while not connected or when the length is 0.
+            // Data is dropped while not connected or when the length is 0. The len valid bytes are
+            // copied, so the driver may reuse its buffer.
             if (serial != null && connected && len > 0)
             {
-                EventPostToQueueWithData(ServiceEvents.SerialDataEvent, data);
+                byte[] received = new byte[len];
+                Buffer.BlockCopy(data, 0, received, 0, len);
+                EventPostToQueueWithData(ServiceEvents.SerialDataEvent, received);
             }
         }
 
@@ -1100,6 +1103,8 @@ namespace Brimeto.LocationService.Svc.WinDesk
                                 else
                                 {
                                     ServiceHost.WriteLog(ResourceStrings.Get(9205));
+                                    // The probe handler only acts in the init state.
+                                    service_State = EServiceState.eInitSerial;
                                     ProbeNextPort(false);
                                 }
                             }
@@ -1182,6 +1187,18 @@ namespace Brimeto.LocationService.Svc.WinDesk
                                         GnssModuleDisconnect();
                                         service_State = EServiceState.eCfgSerial;
                                         EventPostToQueue(ServiceEvents.SwitchBaudEvent);
+                                        break;
+
+                                    // No answer to the port poll at 115200: the next port or rate
+                                    // is probed.
+                                    case EServiceState.eCfgSerial:
+                                        if (rxCmdId == MSG_CFG_PRT)
+                                        {
+                                            ServiceHost.WriteLog(string.Format(ResourceStrings.Get(8893)));
+                                            GnssModuleDisconnect();
+                                            service_State = EServiceState.eInitSerial;
+                                            ProbeNextPort(false);
+                                        }
                                         break;
                                 }
                             }

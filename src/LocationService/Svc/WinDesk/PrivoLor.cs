@@ -1103,8 +1103,6 @@ namespace Brimeto.LocationService.Svc.WinDesk
                                 else
                                 {
                                     ServiceHost.WriteLog(ResourceStrings.Get(9205));
-                                    // The probe handler only acts in the init state.
-                                    service_State = EServiceState.eInitSerial;
                                     ProbeNextPort(false);
                                 }
                             }
@@ -1196,7 +1194,6 @@ namespace Brimeto.LocationService.Svc.WinDesk
                                         {
                                             ServiceHost.WriteLog(string.Format(ResourceStrings.Get(8893)));
                                             GnssModuleDisconnect();
-                                            service_State = EServiceState.eInitSerial;
                                             ProbeNextPort(false);
                                         }
                                         break;
@@ -1245,6 +1242,8 @@ namespace Brimeto.LocationService.Svc.WinDesk
         /// </summary>
         private void ProbeNextPort(bool restart = false)
         {
+            // The probe handler only acts in the init state, whichever setup state this comes from.
+            service_State = EServiceState.eInitSerial;
             if (restart)
             {
                 // Starts at -1 so that the increment below lands on index 0 for the first probe.

@@ -72,17 +72,17 @@ namespace Brimeto.LocationService.Svc.WinDesk
         /// DriverCommand, buffered transfer and read/write access. The function numbers must match
         /// what the driver expects.
         /// </summary>
-        private uint openSessionCode = c.ej(FileDeviceLocation, (uint)DriverCommand.OpenSession, c.g.METHOD_BUFFERED, c.h.FILE_READ_WRITE_ACCESS);
+        private uint openSessionCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.OpenSession, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
 
-        private uint writeCode = c.ej(FileDeviceLocation, (uint)DriverCommand.Write2, c.g.METHOD_BUFFERED, c.h.FILE_READ_WRITE_ACCESS);
+        private uint writeCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.Write2, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
 
-        private uint connectCode = c.ej(FileDeviceLocation, (uint)DriverCommand.Connect, c.g.METHOD_BUFFERED, c.h.FILE_READ_WRITE_ACCESS);
+        private uint connectCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.Connect, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
 
-        private uint disconnectCode = c.ej(FileDeviceLocation, (uint)DriverCommand.Disconnect, c.g.METHOD_BUFFERED, c.h.FILE_READ_WRITE_ACCESS);
+        private uint disconnectCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.Disconnect, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
 
-        private uint closeCode = c.ej(FileDeviceLocation, (uint)DriverCommand.Close2, c.g.METHOD_BUFFERED, c.h.FILE_READ_WRITE_ACCESS);
+        private uint closeCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.Close2, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
 
-        private uint statusCode = c.ej(FileDeviceLocation, (uint)DriverCommand.Status, c.g.METHOD_BUFFERED, c.h.FILE_READ_WRITE_ACCESS);
+        private uint statusCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.Status, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
         public bool isDriverOpen
         {
             get { return this.driverOpen; }
@@ -216,7 +216,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
 
                     // The count argument is sent as the input length without being checked against
                     // buffer.Length or DATA_PUT_MAX_BUFFER_SIZE.
-                    result = c.el(this.driverHandle, this.writeCode, buffer, (uint)count, System.IntPtr.Zero, 0, ref count1, System.IntPtr.Zero);
+                    result = NativeDeviceIo.DeviceIoControl(this.driverHandle, this.writeCode, buffer, (uint)count, System.IntPtr.Zero, 0, ref count1, System.IntPtr.Zero);
                     pinned_data.Free();
                 }
                 catch (Exception ex)
@@ -273,7 +273,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
                             if (isSessionOpen)
                             {
                                 // Connect to the driver session.
-                                c.em(this.driverHandle, this.connectCode, null, 0, null, 0, ref bytesReturned, System.IntPtr.Zero);
+                                NativeDeviceIo.DeviceIoControl(this.driverHandle, this.connectCode, null, 0, null, 0, ref bytesReturned, System.IntPtr.Zero);
                                 // Close clears callbacks before tearing the driver down, so a
                                 // state change that arrives during shutdown can find callbacks
                                 // null.
@@ -285,7 +285,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
                             else
                             {
                                 // Disconnect from the driver session.
-                                c.em(this.driverHandle, this.disconnectCode, null, 0, null, 0, ref bytesReturned, System.IntPtr.Zero);
+                                NativeDeviceIo.DeviceIoControl(this.driverHandle, this.disconnectCode, null, 0, null, 0, ref bytesReturned, System.IntPtr.Zero);
                                 if (this.callbacks != null)
                                 {
                                     this.callbacks.onGNSSDrvrDisconnectionEvent(new ConnectionEventArgs(this.moduleBayIndex));
@@ -334,7 +334,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
             {
                 // FileShare.None gives this handle exclusive access to the device, so a second
                 // opener in any process fails while it is held.
-                Microsoft.Win32.SafeHandles.SafeFileHandle safe_mc_handle = c.ek(filename, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None, System.IntPtr.Zero, System.IO.FileMode.Open, (System.IO.FileAttributes)0, System.IntPtr.Zero);
+                Microsoft.Win32.SafeHandles.SafeFileHandle safe_mc_handle = NativeDeviceIo.CreateFile(filename, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None, System.IntPtr.Zero, System.IO.FileMode.Open, (System.IO.FileAttributes)0, System.IntPtr.Zero);
                 if (!safe_mc_handle.IsInvalid)
                 {
                     driverHandle = safe_mc_handle;
@@ -367,7 +367,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
                     // The driver is handed the two event names and the device name in fixed
                     // 64-character Unicode fields. A device name longer than 63 characters is cut
                     // off by ByValTStr marshalling.
-                    status = c.el(this.driverHandle, this.openSessionCode, session_register, (uint)System.Runtime.InteropServices.Marshal.SizeOf(session_register), System.IntPtr.Zero, 0, ref bytesReturned, System.IntPtr.Zero) ? StatusSuccess : StatusError;
+                    status = NativeDeviceIo.DeviceIoControl(this.driverHandle, this.openSessionCode, session_register, (uint)System.Runtime.InteropServices.Marshal.SizeOf(session_register), System.IntPtr.Zero, 0, ref bytesReturned, System.IntPtr.Zero) ? StatusSuccess : StatusError;
                     ServiceHost.WriteLog("CLocationService::FDriverOpen:Queue Session Event ->" + (GNSSAPIMgr.EResult.Success(status) ? "SUCCESS" : "FAILURE"));
                 }
                 catch (Exception ex)
@@ -460,7 +460,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
                             // The close control code is sent before the handle is closed. Once the
                             // handle is closed, the driver can no longer be told to unregister the
                             // session.
-                            result = c.el(this.driverHandle, this.closeCode, System.IntPtr.Zero, 0, System.IntPtr.Zero, 0, ref bytesReturned, System.IntPtr.Zero);
+                            result = NativeDeviceIo.DeviceIoControl(this.driverHandle, this.closeCode, System.IntPtr.Zero, 0, System.IntPtr.Zero, 0, ref bytesReturned, System.IntPtr.Zero);
                         }
                         catch (Exception ex)
                         {

@@ -32,8 +32,6 @@ namespace Brimeto.LocationService.Svc.WinDesk
         }
         protected virtual void Dispose(bool disposing)
         {
-			
-			{
             // Close runs only on an explicit Dispose. There is no finalizer, so an undisposed
             // instance leaves the driver handle and thread to process exit.
             if (!this.disposed) // not disposed already
@@ -44,7 +42,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
                 }
             }
             this.disposed = true;
-        }}
+        }
         public void Dispose()
         {
             Dispose(true);
@@ -59,10 +57,10 @@ namespace Brimeto.LocationService.Svc.WinDesk
         private enum DriverCommand : uint
         {
             OpenSession = 2816,
-            Write2 = 2817,
+            Write = 2817,
             Connect = 2818,
             Disconnect = 2819,
-            Close2 = 2820,
+            Close = 2820,
             Status = 2821
         }
         #endregion
@@ -74,13 +72,13 @@ namespace Brimeto.LocationService.Svc.WinDesk
         /// </summary>
         private uint openSessionCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.OpenSession, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
 
-        private uint writeCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.Write2, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
+        private uint writeCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.Write, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
 
         private uint connectCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.Connect, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
 
         private uint disconnectCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.Disconnect, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
 
-        private uint closeCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.Close2, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
+        private uint closeCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.Close, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
 
         private uint statusCode = NativeDeviceIo.CtlCode(FileDeviceLocation, (uint)DriverCommand.Status, NativeDeviceIo.Method.METHOD_BUFFERED, NativeDeviceIo.Access.FILE_READ_WRITE_ACCESS);
         public bool isDriverOpen
@@ -211,12 +209,12 @@ namespace Brimeto.LocationService.Svc.WinDesk
             {
                 try
                 {
-                    uint count1 = 0;
+                    uint bytesReturned = 0;
                     System.Runtime.InteropServices.GCHandle pinned_data = System.Runtime.InteropServices.GCHandle.Alloc(buffer, System.Runtime.InteropServices.GCHandleType.Pinned);
 
                     // The count argument is sent as the input length without being checked against
                     // buffer.Length or DATA_PUT_MAX_BUFFER_SIZE.
-                    result = NativeDeviceIo.DeviceIoControl(this.driverHandle, this.writeCode, buffer, (uint)count, System.IntPtr.Zero, 0, ref count1, System.IntPtr.Zero);
+                    result = NativeDeviceIo.DeviceIoControl(this.driverHandle, this.writeCode, buffer, (uint)count, System.IntPtr.Zero, 0, ref bytesReturned, System.IntPtr.Zero);
                     pinned_data.Free();
                 }
                 catch (Exception ex)
@@ -231,10 +229,9 @@ namespace Brimeto.LocationService.Svc.WinDesk
 
 
         #region device object session event processing
-        internal static void MonitorThreadEntry(object b)
+        internal static void MonitorThreadEntry(object data)
         {
-            LocationService ludef = (LocationService)b;
-            ludef.MonitorSession();
+            ((LocationService)data).MonitorSession();
 
         }
         /// <summary>
@@ -255,7 +252,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
             {
                 // Wait for the exit event or the next session state change
                 events[1] = isSessionOpen ? this.sessionEvents[(int)DriverEvent.eStoppedEvent] : this.sessionEvents[(int)DriverEvent.eStartedEvent];
-                switch (System.Threading.WaitHandle.WaitAny((System.Threading.WaitHandle[])events))
+                switch (System.Threading.WaitHandle.WaitAny(events))
                 {
                     case 0:
                         terminate = true;
@@ -334,10 +331,10 @@ namespace Brimeto.LocationService.Svc.WinDesk
             {
                 // FileShare.None gives this handle exclusive access to the device, so a second
                 // opener in any process fails while it is held.
-                Microsoft.Win32.SafeHandles.SafeFileHandle safe_mc_handle = NativeDeviceIo.CreateFile(filename, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None, System.IntPtr.Zero, System.IO.FileMode.Open, (System.IO.FileAttributes)0, System.IntPtr.Zero);
-                if (!safe_mc_handle.IsInvalid)
+                Microsoft.Win32.SafeHandles.SafeFileHandle deviceHandle = NativeDeviceIo.CreateFile(filename, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None, System.IntPtr.Zero, System.IO.FileMode.Open, (System.IO.FileAttributes)0, System.IntPtr.Zero);
+                if (!deviceHandle.IsInvalid)
                 {
-                    driverHandle = safe_mc_handle;
+                    driverHandle = deviceHandle;
                     status = StatusSuccess;
                 }
                 else
@@ -381,17 +378,17 @@ namespace Brimeto.LocationService.Svc.WinDesk
                     // Authenticated users get full control of the named events so the driver or
                     // other processes under other accounts can signal them, while this service
                     // runs as LocalSystem.
-                    System.Security.AccessControl.EventWaitHandleAccessRule ewhar = new System.Security.AccessControl.EventWaitHandleAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null), System.Security.AccessControl.EventWaitHandleRights.FullControl, System.Security.AccessControl.AccessControlType.Allow);
-                    System.Security.AccessControl.EventWaitHandleSecurity chs = new System.Security.AccessControl.EventWaitHandleSecurity();
-                    chs.AddAccessRule(ewhar);
+                    System.Security.AccessControl.EventWaitHandleAccessRule rule = new System.Security.AccessControl.EventWaitHandleAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null), System.Security.AccessControl.EventWaitHandleRights.FullControl, System.Security.AccessControl.AccessControlType.Allow);
+                    System.Security.AccessControl.EventWaitHandleSecurity security = new System.Security.AccessControl.EventWaitHandleSecurity();
+                    security.AddAccessRule(rule);
                     try
                     {
                         bool openedNew;
                         // The started event begins unsignalled and the stopped event begins
                         // signalled. If the names already exist, the existing events are opened
                         // and these initial states and security settings are ignored.
-                        sessionEvents[(int)DriverEvent.eStartedEvent] = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, session_register.SessionEventName, out openedNew, chs);
-                        sessionEvents[(int)DriverEvent.eStoppedEvent] = new System.Threading.EventWaitHandle(true, System.Threading.EventResetMode.ManualReset, session_register.ConnectEventName, out openedNew, chs);
+                        sessionEvents[(int)DriverEvent.eStartedEvent] = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, session_register.SessionEventName, out openedNew, security);
+                        sessionEvents[(int)DriverEvent.eStoppedEvent] = new System.Threading.EventWaitHandle(true, System.Threading.EventResetMode.ManualReset, session_register.ConnectEventName, out openedNew, security);
                         // The exit event is unnamed and auto-reset. One Set from CloseDriver
                         // releases the monitor thread exactly once.
                         sessionEvents[(int)DriverEvent.eExitEvent] = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset);
@@ -622,12 +619,12 @@ class SerialPortDriver
                 //port name is of the form COMXX
                 if ((port != -1) && (m.Groups[1].Value.Length == 3))
                 {
-                    string GNSS_BT_SERIAL_PORT = m.Groups[1].Value;
+                    string portPrefix = m.Groups[1].Value;
                     // The native open receives the port number and the three-letter prefix, with 8
                     // data bits, the baud rate, and zeros for priority, parity, stop bits and handshake.
                     // event_name is passed as the friendly name so the library signals that named
                     // event.
-                    isOpen = (BrimetoLocationServiceSerial_Open(port, 0, 8, 0, 0, GNSS_BT_SERIAL_PORT, baudrate, 0, event_name) != 0);
+                    isOpen = (BrimetoLocationServiceSerial_Open(port, 0, 8, 0, 0, portPrefix, baudrate, 0, event_name) != 0);
                     break;
                 }
                 break;
@@ -729,10 +726,9 @@ class SerialPortDriver
 
 
     #region device object thread event processing
-    public static void RunReadThread(object h)
+    public static void RunReadThread(object data)
     {
-        SerialPortDriver mgsp = (SerialPortDriver)h;
-        mgsp.ReadLoop();
+        ((SerialPortDriver)data).ReadLoop();
 
     }
     public void ReadLoop()
@@ -741,7 +737,7 @@ class SerialPortDriver
         while (!halt_thread && !stopRequested)
         {
             // The timeout of 1000 ms lets the loop recheck stopRequested without a signal.
-            switch (System.Threading.WaitHandle.WaitAny((System.Threading.WaitHandle[])events, 1000))
+            switch (System.Threading.WaitHandle.WaitAny(events, 1000))
             {
                 case (int)SerialEventIndex.DataReady:
                     ProcessDataEvent(SerialEventIndex.DataReady);

@@ -103,15 +103,15 @@ internal static class ServiceHost
 
 	private static int lastTtmillis = int.MaxValue;
 
-	public static string Setting1 = "239.17.17.17";
+	public static string SettingsKey = "239.17.17.17";
 
-	public static string Setting2 = "https://0.0.0.0:44470/loc";
+	public static string PortNameValue = "https://0.0.0.0:44470/loc";
 
-	public static string Setting3 = "https://{hostname}.local:44473/loc";
+	public static string BaudRateValue = "https://{hostname}.local:44473/loc";
 
-	public static string Setting4 = "https://0.0.0.0:44472/";
+	public static string PortModeValue = "https://0.0.0.0:44472/";
 
-	public static string Setting5 = "239.17.17.17:44471";
+	public static string DriverPathValue = "239.17.17.17:44471";
 
-	public static string Setting6 = "http://0.0.0.0:44203/loc";
+	public static string DriverIdValue = "http://0.0.0.0:44203/loc";
 }

@@ -9,10 +9,10 @@ public class ServiceTests
 {
     static void UseSpecifiedPort(string portName)
     {
-        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(StandIn.Setting(1)))
+        using (RegistryKey key = Registry.LocalMachine.CreateSubKey(StandIn.Setting("SettingsKey")))
         {
-            key.SetValue(StandIn.Setting(4), 1);
-            key.SetValue(StandIn.Setting(2), portName);
+            key.SetValue(StandIn.Setting("PortModeValue"), 1);
+            key.SetValue(StandIn.Setting("PortNameValue"), portName);
         }
     }
 
@@ -85,8 +85,8 @@ public class ServiceTests
         using (StandIn standIn = new StandIn())
         {
             const string port = "GNSS receiver (COM3)";
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(StandIn.Setting(1)))
-                key.SetValue(StandIn.Setting(4), 2);
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(StandIn.Setting("SettingsKey")))
+                key.SetValue(StandIn.Setting("PortModeValue"), 2);
             using (RegistryKey arbiter = Registry.LocalMachine.CreateSubKey(StandIn.Token(11039)))
                 arbiter.SetValue("port", port);
             using (RegistryKey devices = Registry.LocalMachine.CreateSubKey(StandIn.Token(11225)))
@@ -100,10 +100,10 @@ public class ServiceTests
 
             standIn.Session(true);
             Assert.True(StandIn.WaitFor(() => standIn.Relayed.Contains("$GPGGA")));
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(StandIn.Setting(1)))
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(StandIn.Setting("SettingsKey")))
             {
-                Assert.Equal(port, key.GetValue(StandIn.Setting(2)));
-                Assert.Equal(115200, key.GetValue(StandIn.Setting(3)));
+                Assert.Equal(port, key.GetValue(StandIn.Setting("PortNameValue")));
+                Assert.Equal(115200, key.GetValue(StandIn.Setting("BaudRateValue")));
             }
             Registry.LocalMachine.DeleteSubKeyTree(StandIn.Token(11039));
             Registry.LocalMachine.DeleteSubKeyTree(StandIn.Token(11225));

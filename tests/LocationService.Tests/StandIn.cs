@@ -32,7 +32,7 @@ sealed class StandIn : IDisposable
         File.WriteAllText(Path.Combine(Dir, "receiver"), receiver);
         if (device)
             File.WriteAllText(Path.Combine(Dir, "hardware-id"), Token(8347));
-        Registry.LocalMachine.DeleteSubKeyTree(Setting(1), false);
+        Registry.LocalMachine.DeleteSubKeyTree(Setting("SettingsKey"), false);
     }
 
     public static string Token(int id)
@@ -40,9 +40,9 @@ sealed class StandIn : IDisposable
         return (string)Program.GetType("ResourceStrings").GetMethod("Get").Invoke(null, new object[] { id });
     }
 
-    public static string Setting(int n)
+    public static string Setting(string name)
     {
-        return (string)Program.GetType("ServiceHost").GetField("Setting" + n).GetValue(null);
+        return (string)Program.GetType("ServiceHost").GetField(name).GetValue(null);
     }
 
     public string Log
@@ -104,7 +104,7 @@ sealed class StandIn : IDisposable
     public void Dispose()
     {
         Stop();
-        Registry.LocalMachine.DeleteSubKeyTree(Setting(1), false);
+        Registry.LocalMachine.DeleteSubKeyTree(Setting("SettingsKey"), false);
         Directory.Delete(Dir, true);
     }
 }

@@ -239,14 +239,14 @@ namespace Brimeto.LocationService.Svc.WinDesk
             //Read user or previously detected port settings
             try
             {
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(ServiceHost.Setting1);
+                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(ServiceHost.SettingsKey);
                 if (regKey != null)
                 {
-                    baudRate = (int)regKey.GetValue(ServiceHost.Setting3, baudRate);
-                    portName = (string)regKey.GetValue(ServiceHost.Setting2, portName);
+                    baudRate = (int)regKey.GetValue(ServiceHost.BaudRateValue, baudRate);
+                    portName = (string)regKey.GetValue(ServiceHost.PortNameValue, portName);
                     // The mode is stored as an int. A value of another type makes the cast throw,
                     // which is logged, and the values read before it are kept.
-                    portMode = (EPortMode)(int)regKey.GetValue(ServiceHost.Setting4, (int)portMode);
+                    portMode = (EPortMode)(int)regKey.GetValue(ServiceHost.PortModeValue, (int)portMode);
                     regKey.Close();
                 }
             }
@@ -358,11 +358,11 @@ namespace Brimeto.LocationService.Svc.WinDesk
                     //Store the detected port and baud rate
                     try
                     {
-                        RegistryKey regKey = Registry.LocalMachine.CreateSubKey(ServiceHost.Setting1);
+                        RegistryKey regKey = Registry.LocalMachine.CreateSubKey(ServiceHost.SettingsKey);
                         if (regKey != null)
                         {
-                            regKey.SetValue(ServiceHost.Setting3, baudDetected, RegistryValueKind.DWord);
-                            regKey.SetValue(ServiceHost.Setting2, port_name, RegistryValueKind.String);
+                            regKey.SetValue(ServiceHost.BaudRateValue, baudDetected, RegistryValueKind.DWord);
+                            regKey.SetValue(ServiceHost.PortNameValue, port_name, RegistryValueKind.String);
                             regKey.Close();
                         }
                     }
@@ -493,11 +493,11 @@ namespace Brimeto.LocationService.Svc.WinDesk
         {
             try
             {
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(ServiceHost.Setting1);
+                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(ServiceHost.SettingsKey);
                 if (regKey != null)
                 {
-                    driverId = (string)regKey.GetValue(ServiceHost.Setting6, driverId);
-                    driverPath = (string)regKey.GetValue(ServiceHost.Setting5, driverPath);
+                    driverId = (string)regKey.GetValue(ServiceHost.DriverIdValue, driverId);
+                    driverPath = (string)regKey.GetValue(ServiceHost.DriverPathValue, driverPath);
                     regKey.Close();
                 }
             }

@@ -19,65 +19,58 @@ internal static class ServiceHost
 
 	private static void Debug(ServiceBase[] servicesToRun)
 	{
-		ServiceHost.DeleteMenu(ServiceHost.GetSystemMenu(ServiceHost.GetConsoleWindow(), false), 61536, 0);
+		ServiceHost.DeleteMenu(ServiceHost.GetSystemMenu(ServiceHost.GetConsoleWindow(), false), ScCloseCommand, MenuByCommand);
 		ServiceHost.WriteLog("Starting Service ...");
-		checked
+		MethodInfo onStart = typeof(ServiceBase).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic);
+		foreach (ServiceBase service in servicesToRun)
 		{
-			MethodInfo methodInfo = typeof(ServiceBase).GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic);
-			foreach (ServiceBase serviceBase in servicesToRun)
-			{
-				ServiceHost.WriteLog(string.Format("Starting {0}", serviceBase.ServiceName));
-				methodInfo.Invoke(serviceBase, new object[] { new string[0] });
-			}
-			ServiceHost.WriteLog("--Press Esc or q/Q to Exit --");
-			ConsoleKeyInfo consoleKeyInfo;
-			do
-			{
-				consoleKeyInfo = Console.ReadKey();
-			}
-			while (consoleKeyInfo.Key != ConsoleKey.Escape && consoleKeyInfo.Key != ConsoleKey.Q);
-			MethodInfo methodInfo2 = typeof(ServiceBase).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic);
-			foreach (ServiceBase serviceBase2 in servicesToRun)
-			{
-				ServiceHost.WriteLog(string.Format("Stopping {0}", serviceBase2.ServiceName));
-				methodInfo2.Invoke(serviceBase2, null);
-				ServiceHost.WriteLog(string.Format("Stopped {0}", serviceBase2.ServiceName));
-			}
-			ServiceHost.WriteLog("---------- Service Stopped ---------- ");
+			ServiceHost.WriteLog(string.Format("Starting {0}", service.ServiceName));
+			onStart.Invoke(service, new object[] { new string[0] });
 		}
+		ServiceHost.WriteLog("--Press Esc or q/Q to Exit --");
+		ConsoleKeyInfo consoleKeyInfo;
+		do
+		{
+			consoleKeyInfo = Console.ReadKey();
+		}
+		while (consoleKeyInfo.Key != ConsoleKey.Escape && consoleKeyInfo.Key != ConsoleKey.Q);
+		MethodInfo onStop = typeof(ServiceBase).GetMethod("OnStop", BindingFlags.Instance | BindingFlags.NonPublic);
+		foreach (ServiceBase service in servicesToRun)
+		{
+			ServiceHost.WriteLog(string.Format("Stopping {0}", service.ServiceName));
+			onStop.Invoke(service, null);
+			ServiceHost.WriteLog(string.Format("Stopped {0}", service.ServiceName));
+		}
+		ServiceHost.WriteLog("---------- Service Stopped ---------- ");
 	}
 
 	private static void Main()
 	{
-		ServiceBase[] array = new ServiceBase[] { ServiceHost.mySvc };
-		bool userInteractive = Environment.UserInteractive;
-		if (!userInteractive)
+		ServiceBase[] servicesToRun = new ServiceBase[] { ServiceHost.mySvc };
+		if (!Environment.UserInteractive)
 		{
-			ServiceBase.Run(array);
+			ServiceBase.Run(servicesToRun);
 		}
 		else
 		{
-			ServiceHost.Debug(array);
+			ServiceHost.Debug(servicesToRun);
 		}
 	}
 
-	public static void LogWithCode(int level, string msg)
+	public static void LogWithCode(int code, string msg)
 	{
 		ServiceHost.WriteLog(msg);
 	}
 
 	public static void WriteLog(string msg)
 	{
-		int millis = ServiceHost.lastTtmillis;
-		int num = int.MaxValue;
-		if (millis == num)
+		if (ServiceHost.firstLogMillis == int.MaxValue)
 		{
-			int tickCount = Environment.TickCount;
-			ServiceHost.lastTtmillis = tickCount;
+			ServiceHost.firstLogMillis = Environment.TickCount;
 		}
-		double num2 = (Environment.TickCount - ServiceHost.lastTtmillis) / 1000.0;
+		double elapsedSeconds = (Environment.TickCount - ServiceHost.firstLogMillis) / 1000.0;
 		msg = DateTime.Now.ToString("MM-dd HH:mm:ss : ") + msg;
-		msg = string.Format("{0}: {1}", num2, msg);
+		msg = string.Format("{0}: {1}", elapsedSeconds, msg);
 		if (Environment.UserInteractive)
 		{
 			Console.WriteLine(msg);
@@ -101,7 +94,7 @@ internal static class ServiceHost
 
 	private static PrivoLor mySvc = new PrivoLor();
 
-	private static int lastTtmillis = int.MaxValue;
+	private static int firstLogMillis = int.MaxValue;
 
 	public static string SettingsKey = "239.17.17.17";
 

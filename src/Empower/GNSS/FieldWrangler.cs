@@ -60,10 +60,10 @@ namespace Brimeto.Empower.GNSS {
         }
     
         /// <summary>
-        /// Despite the name this doubles every byte equal to StuffByte, e.g. {0x10,0x20} with
-        /// StuffByte 0x10 gives {0x10,0x10,0x20}.
+        /// Doubles every byte equal to StuffByte, e.g. {0x10,0x20} with StuffByte 0x10 gives
+        /// {0x10,0x10,0x20}.
         /// </summary>
-        private byte[] UnStuff(byte[] b) {
+        private byte[] Stuff(byte[] b) {
             int stuff = 0;
             for (int i = 0; i < b.Length; i++) {
                 if (StuffByte == b[i])
@@ -283,7 +283,7 @@ namespace Brimeto.Empower.GNSS {
                     _index += b.Length;
                 }
             } else {
-                byte[] b = UnStuff(BitConverter.GetBytes(d));
+                byte[] b = Stuff(BitConverter.GetBytes(d));
                 Endianize_(b);
                 if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
@@ -301,7 +301,7 @@ namespace Brimeto.Empower.GNSS {
                     _index += b.Length;
                 }
             } else {
-                byte[] b = UnStuff(BitConverter.GetBytes(f));
+                byte[] b = Stuff(BitConverter.GetBytes(f));
                 Endianize_(b);
                 if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
@@ -319,7 +319,7 @@ namespace Brimeto.Empower.GNSS {
                     _index += b.Length;
                 }
             } else {
-                byte[] b = UnStuff(BitConverter.GetBytes(s));
+                byte[] b = Stuff(BitConverter.GetBytes(s));
                 Endianize_(b);
                 if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
@@ -337,7 +337,7 @@ namespace Brimeto.Empower.GNSS {
                     _index += b.Length;
                 }
             } else {
-                byte[] b = UnStuff(BitConverter.GetBytes(s));
+                byte[] b = Stuff(BitConverter.GetBytes(s));
                 Endianize_(b);
                 if (_index + b.Length <= Data.Length) {
                     Array.Copy(b, 0, Data, _index, b.Length);
@@ -356,7 +356,7 @@ namespace Brimeto.Empower.GNSS {
                 }
                 return;
             }
-            var c = UnStuff(BitConverter.GetBytes(i));
+            var c = Stuff(BitConverter.GetBytes(i));
             Endianize_(c);
             if (_index + c.Length <= Data.Length) {
                 Array.Copy(c, 0, Data, _index, c.Length);
@@ -375,7 +375,7 @@ namespace Brimeto.Empower.GNSS {
                 }
                 return;
             }
-            var d = UnStuff(BitConverter.GetBytes(i));
+            var d = Stuff(BitConverter.GetBytes(i));
             Endianize_(d);
             if (_index + d.Length <= Data.Length) {
                 Array.Copy(d, 0, Data, _index, d.Length);
@@ -394,7 +394,7 @@ namespace Brimeto.Empower.GNSS {
                 }
                 return;
             }
-            var c = UnStuff(BitConverter.GetBytes(s));
+            var c = Stuff(BitConverter.GetBytes(s));
             Endianize_(c);
             if (_index + c.Length <= Data.Length) {
                 Array.Copy(c, 0, Data, _index, c.Length);
@@ -421,7 +421,7 @@ namespace Brimeto.Empower.GNSS {
                 return;
             }
             // stuff when a stuff byte is set, else write as is
-            byte[] tmp = StuffByte <= 0xff ? UnStuff(block) : block;
+            byte[] tmp = StuffByte <= 0xff ? Stuff(block) : block;
             // max_length cuts the already stuffed bytes, so a cut can fall between the two copies
             // of a stuff byte.
             int length = -1 == max_length ? tmp.Length : Math.Min(max_length, tmp.Length);

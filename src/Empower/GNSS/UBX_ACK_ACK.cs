@@ -14,7 +14,7 @@ namespace Brimeto.Empower.GNSS
         /// <summary>
         /// Class for message and message flow indication
         /// </summary>
-        public UBX_ACK_ACK() : base(0x0501u) { }
+        public UBX_ACK_ACK() : base(UBX.ACK_ACK) { }
         /// <summary>
         /// Decode data into object
         /// </summary>

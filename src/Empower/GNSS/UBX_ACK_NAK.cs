@@ -14,7 +14,7 @@ namespace Brimeto.Empower.GNSS
         /// <summary>
         /// Class for message was not acknowledged
         /// </summary>
-        public UBX_ACK_NAK() : base(0x0500u) { }
+        public UBX_ACK_NAK() : base(UBX.ACK_NAK) { }
         /// <summary>
         /// The payload is the same two bytes as the acknowledgement.
         /// </summary>

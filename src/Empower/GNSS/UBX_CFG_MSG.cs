@@ -18,7 +18,7 @@ namespace Brimeto.Empower.GNSS
         /// <summary>
         /// Set or get message rates
         /// </summary>
-        public UBX_CFG_MSG() : base(0x0601u) { }
+        public UBX_CFG_MSG() : base(UBX.CFG_MSG) { }
         public override byte[] Encode(out int Size)
         {
             UBXFrame ubxFrame = new UBXFrame((ushort)(this.ID), 2 + rate.Length);
@@ -46,7 +46,7 @@ namespace Brimeto.Empower.GNSS
     public class UBX_CFG_MSG_Poll : UBX_Packet
     {
         private readonly ushort msgId;
-        public UBX_CFG_MSG_Poll(ushort msgId) : base(0x0601u) { this.msgId = msgId; }
+        public UBX_CFG_MSG_Poll(ushort msgId) : base(UBX.CFG_MSG) { this.msgId = msgId; }
         public override byte[] Encode(out int Size)
         {
             UBXFrame ubxFrame = new UBXFrame((ushort)(this.ID), 2);

@@ -8,7 +8,7 @@ namespace Brimeto.Empower.GNSS
         /// <summary>
         /// Port configuration
         /// </summary>
-        public UBX_CFG_PRT_PollUsedPort() : base(0x0600u) { }
+        public UBX_CFG_PRT_PollUsedPort() : base(UBX.CFG_PRT) { }
     }
     /// <summary>
     /// UBX-CFG-PRT Poll for port
@@ -23,7 +23,7 @@ namespace Brimeto.Empower.GNSS
         /// Port configuration
         /// </summary>
         /// <param name="port"></param>
-        public UBX_CFG_PRT_PollPort(byte port) : base(0x0600u) { portID = port; }
+        public UBX_CFG_PRT_PollPort(byte port) : base(UBX.CFG_PRT) { portID = port; }
         public override byte[] Encode(out int Size)
         {
             // The frame starts with a length of 0, and the port byte is appended afterwards.
@@ -67,7 +67,7 @@ namespace Brimeto.Empower.GNSS
         /// <summary>
         /// Port configuration
         /// </summary>
-        public UBX_CFG_PRT() : base(0x0600u) { }
+        public UBX_CFG_PRT() : base(UBX.CFG_PRT) { }
         public UBX_CFG_PRT Clone()
         {
             return (UBX_CFG_PRT)MemberwiseClone();

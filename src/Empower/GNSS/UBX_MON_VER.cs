@@ -5,7 +5,7 @@ namespace Brimeto.Empower.GNSS
     /// </summary>
     public class UBX_MON_VER : UBX_Packet
     {
-        public UBX_MON_VER() : base(0x0A04u) { }
+        public UBX_MON_VER() : base(UBX.MON_VER) { }
         /// <summary>
         /// The payload is swVersion (30 bytes) and hwVersion (10 bytes), then any number of
         /// 30-byte extension strings; the text is not kept.
@@ -24,6 +24,6 @@ namespace Brimeto.Empower.GNSS
     /// </summary>
     public class UBX_MON_VER_Poll : UBX_Packet
     {
-        public UBX_MON_VER_Poll() : base(0x0A04u) { }
+        public UBX_MON_VER_Poll() : base(UBX.MON_VER) { }
     }
 }

@@ -566,9 +566,9 @@ namespace Brimeto.LocationService.Svc.WinDesk
                     for (int i = 0; i < len; i++)
                     {
                         byte b = data[i];
-                        // 0xB5 is the first UBX sync byte. Seeing it starts the decoder if it is
-                        // not already running.
-                        if (b == 0xB5)
+                        // The first UBX sync byte starts the decoder if it is not already
+                        // running.
+                        if (b == UBX.UBX_SYNC1)
                             StartUbxDecoder();
 
                         // The list is rebuilt for every byte, so it holds at most the one frame
@@ -763,7 +763,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
                         case MSG_CFG_MSG:
                             StopResponseTimer();
                             UBX_CFG_MSG ubxMsg = (UBX_CFG_MSG)ubxpMsg;
-                            if ((ubxMsg.msgId >= 0xF000) && (ubxMsg.msgId <= 0xF008))
+                            if ((ubxMsg.msgId >= UBX.NMEA_GGA) && (ubxMsg.msgId <= UBX.NMEA_ZDA))
                             {
                                 // Needs cfgUsb from the CFG_PRT exchange, because the rate is read
                                 // for that port's ID. Any rate other than 1 marks the message as
@@ -771,9 +771,9 @@ namespace Brimeto.LocationService.Svc.WinDesk
                                 if(ubxMsg.rate[cfgUsb.portID] != 1)
                                     msgNeeded.Add(ubxMsg.msgId);
 
-                                // 0xF008 is the last poll sent by GnssProtocol_RequestCfgMsg, so
-                                // its reply marks the list as complete.
-                                if (ubxMsg.msgId == 0xF008)
+                                // ZDA is the last poll sent by GnssProtocol_RequestCfgMsg, so its
+                                // reply marks the list as complete.
+                                if (ubxMsg.msgId == UBX.NMEA_ZDA)
                                 {
                                     msgListComplete = true;
                                 }
@@ -807,12 +807,12 @@ namespace Brimeto.LocationService.Svc.WinDesk
             msgNeeded.Clear();
             msgListComplete = false;
 
-            GnssModuleWrite(new UBX_CFG_MSG_Poll(0xF000), 500);
-            GnssModuleWrite(new UBX_CFG_MSG_Poll(0xF005), 500);
-            GnssModuleWrite(new UBX_CFG_MSG_Poll(0xF004), 500);
-            GnssModuleWrite(new UBX_CFG_MSG_Poll(0xF007), 500);
-            GnssModuleWrite(new UBX_CFG_MSG_Poll(0xF002), 500);
-            GnssModuleWrite(new UBX_CFG_MSG_Poll(0xF008), 500);
+            GnssModuleWrite(new UBX_CFG_MSG_Poll(UBX.NMEA_GGA), 500);
+            GnssModuleWrite(new UBX_CFG_MSG_Poll(UBX.NMEA_VTG), 500);
+            GnssModuleWrite(new UBX_CFG_MSG_Poll(UBX.NMEA_RMC), 500);
+            GnssModuleWrite(new UBX_CFG_MSG_Poll(UBX.NMEA_GST), 500);
+            GnssModuleWrite(new UBX_CFG_MSG_Poll(UBX.NMEA_GSA), 500);
+            GnssModuleWrite(new UBX_CFG_MSG_Poll(UBX.NMEA_ZDA), 500);
         }
 
         /// <summary>
@@ -1066,8 +1066,8 @@ namespace Brimeto.LocationService.Svc.WinDesk
                                     cfgUart.txReady = 0;
                                     cfgUart.mode = 0x8C0;
                                     cfgUart.baudRate = (uint)baudRates[baudIndex];
-                                    cfgUart.inProtoMask = 1;
-                                    cfgUart.outProtoMask = 1;
+                                    cfgUart.inProtoMask = UBX.CFG_PRT_inUBX;
+                                    cfgUart.outProtoMask = UBX.CFG_PRT_outUBX;
                                     cfgUart.flags = 0;
                                 }
                                 retryCfg = 0;

@@ -822,11 +822,10 @@ namespace Brimeto.LocationService.Svc.WinDesk
         {
             // Each call sends one CFG_MSG and removes that ID from the set. The ACK for it calls
             // back here, so the set drains one message per acknowledgement.
-            int cnt = msgNeeded.Count;
 
             // Once nothing is left to configure, the session starts and data is relayed from now
             // on. In search mode the working port and rate are also saved for the next start.
-            if (cnt == 0)
+            if (msgNeeded.Count == 0)
             {
                 service_State = EServiceState.eInSession;
 
@@ -1000,10 +999,10 @@ namespace Brimeto.LocationService.Svc.WinDesk
                             break;
 
                         case ServiceEvents.SerialDataEvent:
-                            byte[] data_1 = (byte[])queueEvent.GetData();
+                            byte[] serialData = (byte[])queueEvent.GetData();
                             // The whole posted array is decoded, so its length stands in for the
                             // count passed to the serial callback.
-                            GnssModuleRead(data_1, data_1.Length);
+                            GnssModuleRead(serialData, serialData.Length);
                             break;
 
                         //Open the next port candidate and ask for the board version
@@ -1331,7 +1330,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
                             int requiredSize = 0;
                             int propertyType;
                             if (NativeDeviceApi.GetDeviceRegistryProperty(devInfo, ref deviceData, NativeDeviceApi.DevicePropertyKind.HardwareId, out propertyType, buffer, 256u, out requiredSize)
-                                && Encoding.Unicode.GetString(buffer).Trim(new char[1]) == hardwareId)
+                                && Encoding.Unicode.GetString(buffer).Trim('\0') == hardwareId)
                             {
                                 found = true;
                                 done = true;
@@ -1470,7 +1469,7 @@ namespace Brimeto.LocationService.Svc.WinDesk
                             int requiredSize = 0;
                             int propertyType;
                             if (NativeDeviceApi.GetDeviceRegistryProperty(devInfo, ref deviceData, NativeDeviceApi.DevicePropertyKind.HardwareId, out propertyType, buffer, 256u, out requiredSize)
-                                && Encoding.Unicode.GetString(buffer).Trim(new char[1]) == hardwareId)
+                                && Encoding.Unicode.GetString(buffer).Trim('\0') == hardwareId)
                             {
                                 ServiceHost.WriteLog(ResourceStrings.Get(16021));
                                 NativeDeviceApi.PropertyChangeData change = default(NativeDeviceApi.PropertyChangeData);

@@ -774,9 +774,9 @@ class SerialPortDriver
             byte[] buffer = null;
             try
             {
-                // 2048 matches DATA_PUT_MAX_BUFFER_SIZE, so one read delivers at most 2048 bytes.
-                // Each chunk is copied into an exact-size array before the callback.
-                byte[] databyte = new byte[2048];
+                // One read delivers at most DATA_PUT_MAX_BUFFER_SIZE bytes. Each chunk is copied
+                // into an exact-size array before the callback.
+                byte[] databyte = new byte[Brimeto.LocationService.Svc.WinDesk.LocationService.DATA_PUT_MAX_BUFFER_SIZE];
                 System.Runtime.InteropServices.GCHandle pinned_data = System.Runtime.InteropServices.GCHandle.Alloc(databyte, System.Runtime.InteropServices.GCHandleType.Pinned);
                 int size = BrimetoLocationServiceSerial_Read(databyte, databyte.Length);
                 if ((size > 0) && (size <= databyte.Length))

@@ -392,10 +392,13 @@ static void send_ubx(uint8_t msg_class, uint8_t id, const uint8_t *payload, int 
     send_bytes(frame, 8 + length);
 }
 
-static void send_ack(uint8_t msg_class, uint8_t id)
+enum { NAK = 0x00, ACK = 0x01 };
+
+/* Answers the message msg_class/id with ACK-ACK or ACK-NAK */
+static void send_ack(uint8_t ack, uint8_t msg_class, uint8_t id)
 {
     uint8_t payload[2] = { msg_class, id };
-    send_ubx(0x05, 0x01, payload, 2);
+    send_ubx(0x05, ack, payload, 2);
 }
 
 static void put16(uint8_t *p, uint16_t v) { p[0] = (uint8_t)v; p[1] = (uint8_t)(v >> 8); }
@@ -419,15 +422,14 @@ static void answer(uint8_t msg_class, uint8_t id, const uint8_t *payload, int le
         put16(port + 12, rx.in_mask);
         put16(port + 14, rx.out_mask);
         send_ubx(0x06, 0x00, port, sizeof port);
-        send_ack(0x06, 0x00);
+        send_ack(ACK, 0x06, 0x00);
     } else if (message == 0x0600 && length == 20 && rx.top_baud && get32(payload + 8) > rx.top_baud) {
-        uint8_t nak[2] = { 0x06, 0x00 };
-        send_ubx(0x05, 0x00, nak, 2);
+        send_ack(NAK, 0x06, 0x00);
         log_line("receiver refused %u baud", get32(payload + 8));
     } else if (message == 0x0600 && length == 20) {
         rx.in_mask = get16(payload + 12);
         rx.out_mask = get16(payload + 14);
-        send_ack(0x06, 0x00);
+        send_ack(ACK, 0x06, 0x00);
         rx.baud = get32(payload + 8);
         log_line("receiver at %u baud, protocols in 0x%x out 0x%x", rx.baud, rx.in_mask, rx.out_mask);
     } else if (message == 0x0601 && length == 2) {
@@ -436,7 +438,7 @@ static void answer(uint8_t msg_class, uint8_t id, const uint8_t *payload, int le
         if (rates)
             memcpy(reply + 2, rates, 6);
         send_ubx(0x06, 0x01, reply, sizeof reply);
-        send_ack(0x06, 0x01);
+        send_ack(ACK, 0x06, 0x01);
     } else if (message == 0x0601 && (length == 3 || length == 8)) {
         uint8_t *rates = message_rates((uint16_t)(payload[0] << 8 | payload[1]));
         if (rates) {
@@ -446,7 +448,7 @@ static void answer(uint8_t msg_class, uint8_t id, const uint8_t *payload, int le
                 memcpy(rates, payload + 2, 6);
         }
         log_line("receiver rate of %02X %02X set", payload[0], payload[1]);
-        send_ack(0x06, 0x01);
+        send_ack(ACK, 0x06, 0x01);
     }
 }
 

@@ -406,9 +406,10 @@ namespace Brimeto.Empower.GNSS {
         /// Like the other Appends, a doubled stuff byte is written only when both copies fit.
         /// </summary>
         public void AppendByte(byte b) {
-            if (_index + (StuffByte <= 0xff && b == StuffByte ? 2 : 1) <= Data.Length) {
+            bool stuff = StuffByte <= 0xff && b == StuffByte;
+            if (_index + (stuff ? 2 : 1) <= Data.Length) {
                 Data[_index++] = b;
-                if (StuffByte <= 0xff && b == StuffByte)
+                if (stuff)
                     Data[_index++] = b;
             }
         }

@@ -310,7 +310,6 @@ namespace Brimeto.LocationService.Svc.WinDesk
         /// <returns></returns>
         internal int OpenDriver(string Priority, string Name)
         {
-            const string filename_error = "Driver device object could not be opened.";
             const string unknown_name = "Unknown";
 
             int status = StatusError;
